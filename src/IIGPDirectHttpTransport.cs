@@ -18,4 +18,8 @@ namespace OBRANO.UnitySDK
             string body,
             CancellationToken cancellationToken);
     }
+
+    internal sealed class OBRANODirectHttpResponse
+    {
+    }
 }

@@ -5,15 +5,6 @@ using Newtonsoft.Json;
 
 namespace OBRANO.UnitySDK
 {
-    public enum OBRANOLogLevel
-    {
-        Off = 0,
-        Error = 1,
-        Warning = 2,
-        Info = 3,
-        Debug = 4
-    }
-
     public static class OBRANOLog
     {
         /// <summary>

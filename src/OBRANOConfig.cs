@@ -120,6 +120,11 @@ namespace OBRANO.UnitySDK
         {
         }
 
+        public IGPSDKException(string message, string errorCode, string category)
+            : this(message, errorCode, category, null, null)
+        {
+        }
+
         public IGPSDKException(string message, string errorCode, Exception innerException) : base(message, innerException)
         {
             ErrorCode = errorCode;

@@ -20,6 +20,47 @@ namespace OBRANO.UnitySDK
         public string AttachState { get; set; } = string.Empty;
     }
 
+    public sealed class OBRANODesktopSessionAttachRequest
+    {
+        public string ProtocolVersion { get; set; } = string.Empty;
+        public string SdkVersion { get; set; } = string.Empty;
+        public string Engine { get; set; } = string.Empty;
+        public string EngineVersion { get; set; } = string.Empty;
+        public int AppId { get; set; }
+        public string ExecutablePath { get; set; } = string.Empty;
+        public int ProcessId { get; set; }
+    }
+
+    public sealed class OBRANODesktopSessionAttachResponse
+    {
+        public string DesktopSessionId { get; set; } = string.Empty;
+        public string UserId { get; set; } = string.Empty;
+        public string AccountId { get; set; } = string.Empty;
+        public string LoginState { get; set; } = string.Empty;
+        public int AppId { get; set; }
+        public OBRANODesktopCapabilitySet Capabilities { get; set; }
+        public string ValidatedExecutablePath { get; set; } = string.Empty;
+        public string InstallRoot { get; set; } = string.Empty;
+        public string Message { get; set; } = string.Empty;
+        public OBRANODesktopUserProfile UserProfile { get; set; }
+        public string ChannelState { get; set; } = string.Empty;
+        public string AttachState { get; set; } = string.Empty;
+        public string AttachSource { get; set; } = string.Empty;
+        public OBRANOAntiAddictionStatus AntiAddictionStatus { get; set; }
+        public string DesktopProtocolVersion { get; set; } = string.Empty;
+        public string ObranoSaveRoot { get; set; } = string.Empty;
+    }
+
+    public sealed class OBRANODesktopSessionCommandResult
+    {
+        public string RequestId { get; set; } = string.Empty;
+        public bool Success { get; set; }
+        public string Code { get; set; } = string.Empty;
+        public string Message { get; set; } = string.Empty;
+        public string ContentJson { get; set; } = string.Empty;
+        public byte[] ContentBytes { get; set; }
+    }
+
     internal sealed class OBRANODesktopSessionServerMessage
     {
         public OBRANODesktopSessionServerMessageType Type { get; set; }

@@ -23,15 +23,6 @@ namespace OBRANO.UnitySDK
         public const string PackageVersion = "0.3.4";
     }
 
-    public enum OBRANOAuthorizationState
-    {
-        Pending,
-        AuthorizedOnline,
-        AuthorizedOffline,
-        Failed,
-        Skipped
-    }
-
     internal enum OBRANODesktopSessionServerMessageType
     {
         Attached,

@@ -8,7 +8,7 @@ using Newtonsoft.Json;
 
 namespace OBRANO.UnitySDK
 {
-    internal sealed class OBRANOHostSessionClient : IDisposable, IIGPHostCommandGateway
+    public sealed class OBRANOHostSessionClient : IDisposable, IIGPHostCommandGateway, IIGPHostNotificationSource, IIGPRuntimeClient
     {
         private const int DefaultCommandTimeoutMs = 30000;
 
@@ -30,18 +30,18 @@ namespace OBRANO.UnitySDK
 
         public OBRANODesktopSessionAttachResponse CurrentSession { get; private set; }
 
-        internal event Action<string> Detached;
+        public event Action<string> Detached;
 
-        internal event Action<IGPSDKException> ErrorOccurred;
+        public event Action<IGPSDKException> ErrorOccurred;
 
-        internal event Action<OBRANOAntiAddictionStatus> AntiAddictionChanged;
+        public event Action<OBRANOAntiAddictionStatus> AntiAddictionChanged;
 
-        internal event Action<OBRANODesktopSessionCommandResult> NotificationReceived;
+        public event Action<OBRANODesktopSessionCommandResult> NotificationReceived;
 
-        internal event Action<OBRANODesktopOfflineMapLaunchRequestedEvent> OfflineMapLaunchRequested;
+        public event Action<OBRANODesktopOfflineMapLaunchRequestedEvent> OfflineMapLaunchRequested;
 
         /// <summary>宿主请求客户端主动退出。</summary>
-        internal event Action GracefulShutdownRequested;
+        public event Action GracefulShutdownRequested;
 
         public int AttachedAppId => CurrentSession?.AppId ?? 0;
 
@@ -227,6 +227,29 @@ namespace OBRANO.UnitySDK
             // Only a positive appId is sent. Otherwise the content is null.
             var contentJson = appId.HasValue && appId.Value > 0 ? JsonConvert.SerializeObject(new { appId }) : null;
             return await SendCommandAsync(OBRANODesktopSessionCommandType.ClearAchievements, cancellationToken, contentJson: contentJson, throwOnFailure: true);
+        }
+
+        async Task<AchievementReportResult> IIGPRuntimeClient.UnlockAchievementAsync(string achievementKey, string eventId, long? occurredAtUnixMs, int? appId)
+        {
+            var result = await UnlockAchievementAsync(achievementKey, eventId, occurredAtUnixMs ?? NowUnixMs(), appId ?? AttachedAppId);
+            return ParseCommandPayload(result.ContentJson, () => new AchievementReportResult { success = result.Success, message = result.Message });
+        }
+
+        async Task<AchievementReportResult> IIGPRuntimeClient.ReportAchievementProgressAsync(string achievementKey, double progressValue, string progressSourceKey, string eventId, long? occurredAtUnixMs, int? appId, OBRANO.UnitySDK.Models.ProgressValueMode? progressValueMode)
+        {
+            var result = await ReportAchievementProgressCoreAsync(achievementKey, progressValue, progressSourceKey, progressValueMode, eventId, occurredAtUnixMs ?? NowUnixMs(), appId ?? AttachedAppId, default);
+            return ParseCommandPayload(result.ContentJson, () => new AchievementReportResult { success = result.Success, message = result.Message });
+        }
+
+        async Task<AchievementClearResult> IIGPRuntimeClient.ClearAchievementsAsync(int? appId)
+        {
+            var result = await ClearAchievementsAsync(appId ?? AttachedAppId);
+            return ParseCommandPayload(result.ContentJson, () => new AchievementClearResult { success = result.Success, message = result.Message });
+        }
+
+        private static long NowUnixMs()
+        {
+            return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         }
 
         private static string SerializeProgressValueMode(OBRANO.UnitySDK.Models.ProgressValueMode progressValueMode)

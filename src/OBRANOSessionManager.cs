@@ -1,6 +1,12 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
 using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using OBRANO.UnitySDK.Abstractions;
 using UnityEngine;
 
 namespace OBRANO.UnitySDK
@@ -101,6 +107,124 @@ namespace OBRANO.UnitySDK
             State = state;
             IsRequired = isRequired;
             Message = message ?? string.Empty;
+        }
+    }
+    /// <summary>
+    /// The start of the SDK: builds the transport for the configured host platform and the host
+    /// session client over it, attaches, and starts the runtime extensions with itself as their
+    /// context.
+    /// </summary>
+    public sealed class OBRANOSessionManager : IIGPRuntimeContext
+    {
+        private readonly List<IIGPRuntimeExtension> extensions;
+        private readonly List<IIGPRuntimeExtension> startedExtensions = new List<IIGPRuntimeExtension>();
+        private readonly CancellationTokenSource lifetimeCts = new CancellationTokenSource();
+
+        public OBRANOSessionManager(OBRANOConfig config, IEnumerable<IIGPRuntimeExtension> extensions = null)
+        {
+            Config = config ?? throw new ArgumentNullException(nameof(config));
+            this.extensions = (extensions ?? Enumerable.Empty<IIGPRuntimeExtension>()).OrderBy(extension => extension.InitializationOrder).ToList();
+            IIGPHostSessionTransport transport;
+            if (config.hostSessionPlatform == OBRANOHostSessionPlatform.Mobile)
+            {
+                MobileBridge = new OBRANOMobileHostSessionBridge();
+                transport = new OBRANOMobileHostSessionTransport(MobileBridge);
+            }
+            else
+            {
+                transport = new OBRANODesktopNamedPipeTransport(config.desktopPipeEndpoint);
+            }
+
+            Client = new OBRANOHostSessionClient(transport);
+            Client.Detached += reason => SetConnectionState(OBRANOConnectionState.Disconnected, reason);
+        }
+
+        public OBRANOConfig Config { get; }
+        public bool IsInitialized { get; private set; }
+        public CancellationToken LifetimeToken => lifetimeCts.Token;
+        public IIGPHostCommandGateway Host => Client;
+        public OBRANOHostSessionClient Client { get; }
+        public Models.OBRANORuntimeInfo RuntimeInfo { get; } = new Models.OBRANORuntimeInfo();
+        public OBRANOConnectionState ConnectionState { get; private set; }
+        public event Action<OBRANOConnectionChangedEvent> ConnectionChanged;
+
+        /// <summary>
+        /// The in-process bridge of the Mobile platform, for the native side of the app to feed;
+        /// null on Desktop.
+        /// </summary>
+        internal OBRANOMobileHostSessionBridge MobileBridge { get; }
+
+        public async Task InitializeAsync(CancellationToken cancellationToken = default)
+        {
+            OBRANOLog.Configure(Config.debugLogging);
+            if (Config.desktopSessionAutoAttach)
+            {
+                await AttachAsync(cancellationToken);
+            }
+
+            IsInitialized = true;
+            foreach (var extension in extensions)
+            {
+                if (await extension.InitializeAsync(this, cancellationToken))
+                {
+                    startedExtensions.Add(extension);
+                }
+                else
+                {
+                    OBRANOLog.Warning("runtime", "extension", "extension=" + extension.GetType().Name + " started=false");
+                }
+            }
+        }
+
+        public async Task AttachAsync(CancellationToken cancellationToken = default)
+        {
+            ConnectionState = OBRANOConnectionState.Bootstrapping;
+            try
+            {
+                using var process = Process.GetCurrentProcess();
+                var response = await Client.ConnectAsync(new OBRANODesktopSessionAttachRequest
+                {
+                    ProtocolVersion = OBRANOHostSessionProtocol.SupportedProtocolVersion,
+                    SdkVersion = OBRANOSdkVersion.PackageVersion,
+                    Engine = "Unity",
+                    EngineVersion = Application.unityVersion,
+                    AppId = Config.appId,
+                    ExecutablePath = string.IsNullOrWhiteSpace(Config.desktopExecutablePathDebugOverride)
+                        ? process.MainModule?.FileName
+                        : Config.desktopExecutablePathDebugOverride,
+                    ProcessId = process.Id,
+                }, cancellationToken);
+                RuntimeInfo.CommitSaveRootPath(response.ObranoSaveRoot);
+                OBRANOLog.Info("host-session", "attach", $"session={OBRANOLog.FormatValue(response.DesktopSessionId)} appId={response.AppId} userId={OBRANOLog.FormatValue(response.UserId)}");
+                SetConnectionState(OBRANOConnectionState.Connected, "attached");
+            }
+            catch (Exception exception)
+            {
+                OBRANOLog.Error("host-session", "attach", $"code={OBRANOLog.FormatValue((exception as IGPSDKException)?.ErrorCode)} message={exception.Message}");
+                ConnectionState = OBRANOConnectionState.Disconnected;
+                throw;
+            }
+        }
+
+        public async Task ShutdownAsync()
+        {
+            for (int index = startedExtensions.Count - 1; index >= 0; index--)
+            {
+                await startedExtensions[index].ShutdownAsync();
+            }
+
+            startedExtensions.Clear();
+            ConnectionState = OBRANOConnectionState.Disconnecting;
+            await Client.DisconnectAsync();
+            SetConnectionState(OBRANOConnectionState.Disconnected, "shutdown");
+            lifetimeCts.Cancel();
+            IsInitialized = false;
+        }
+
+        private void SetConnectionState(OBRANOConnectionState state, string reason)
+        {
+            ConnectionState = state;
+            ConnectionChanged?.Invoke(new OBRANOConnectionChangedEvent(state == OBRANOConnectionState.Connected, "host-session", reason));
         }
     }
 }

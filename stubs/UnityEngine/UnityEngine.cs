@@ -6,6 +6,15 @@ namespace UnityEngine
 {
     public class ScriptableObject
     {
+        public static T CreateInstance<T>() where T : ScriptableObject
+        {
+            return Activator.CreateInstance<T>();
+        }
+    }
+
+    public static class Application
+    {
+        public static string unityVersion => "stand-in";
     }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]

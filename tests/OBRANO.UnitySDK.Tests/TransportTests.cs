@@ -70,9 +70,11 @@ namespace OBRANO.UnitySDK.Tests
         {
             var (server, transport) = await ConnectAsync();
             var closed = 0;
-            transport.Closed += _ => Interlocked.Increment(ref closed);
+            var closedOnce = new TaskCompletionSource<bool>();
+            transport.Closed += _ => closedOnce.TrySetResult(Interlocked.Increment(ref closed) == 1);
             server.Dispose();
-            await Task.Delay(300);
+            Assert.True(await closedOnce.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+            await Task.Delay(100);
             Assert.Equal(1, closed);
             Assert.False(transport.IsConnected);
 

@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using OBRANO.UnitySDK.Abstractions;
+using OBRANO.UnitySDK.Models;
 using UnityEngine;
 
 namespace OBRANO.UnitySDK
@@ -144,7 +145,7 @@ namespace OBRANO.UnitySDK
         public CancellationToken LifetimeToken => lifetimeCts.Token;
         public IIGPHostCommandGateway Host => Client;
         public OBRANOHostSessionClient Client { get; }
-        public Models.OBRANORuntimeInfo RuntimeInfo { get; } = new Models.OBRANORuntimeInfo();
+        public OBRANORuntimeInfo RuntimeInfo { get; } = new OBRANORuntimeInfo();
         public OBRANOConnectionState ConnectionState { get; private set; }
         public event Action<OBRANOConnectionChangedEvent> ConnectionChanged;
 

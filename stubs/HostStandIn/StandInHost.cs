@@ -43,7 +43,6 @@ namespace OBRANO.UnitySDK.HostStandIn
             reasonCode = "REAL_NAME_REQUIRED",
         });
         private Action<byte[]> sender;
-        private bool attached;
 
         public StandInHost(int appId, string protocolVersion = "1", IEnumerable<string> without = null, Action<string> log = null)
         {
@@ -57,15 +56,12 @@ namespace OBRANO.UnitySDK.HostStandIn
             }
         }
 
-        public bool IsAttached => attached;
-
         /// <summary>A front end hands over the way back to the game when one connects.</summary>
         public void Connect(Action<byte[]> payloadSender)
         {
             lock (syncRoot)
             {
                 sender = payloadSender;
-                attached = false;
             }
         }
 
@@ -74,7 +70,6 @@ namespace OBRANO.UnitySDK.HostStandIn
             lock (syncRoot)
             {
                 sender = null;
-                attached = false;
             }
         }
 
@@ -136,7 +131,6 @@ namespace OBRANO.UnitySDK.HostStandIn
             lock (syncRoot)
             {
                 Send(OBRANOHostSessionProtocol.EncodeDetached(reason), "detached " + reason);
-                attached = false;
             }
         }
 
@@ -189,7 +183,6 @@ namespace OBRANO.UnitySDK.HostStandIn
                 DesktopProtocolVersion = protocolVersion,
                 ObranoSaveRoot = saveRoot,
             };
-            attached = true;
             Send(OBRANOHostSessionProtocol.EncodeAttachResponse(response), $"attached session={response.DesktopSessionId} app={appId} protocol={protocolVersion} saveRoot={saveRoot}");
         }
 

@@ -32,6 +32,13 @@ namespace OBRANO.UnitySDK.HostStandIn
         private readonly int appId;
         private readonly string protocolVersion;
         private readonly OBRANODesktopCapabilitySet capabilities = new OBRANODesktopCapabilitySet();
+        private readonly OBRANODesktopUserProfile userProfile = new OBRANODesktopUserProfile
+        {
+            nickname = "Stand-in Player",
+            displayTag = "Stand-in Player#0001",
+            avatarAvailable = true,
+            avatarVersion = "1",
+        };
         private readonly Action<string> log;
         private readonly Dictionary<int, HashSet<string>> unlocks = new Dictionary<int, HashSet<string>>();
         private readonly Dictionary<int, Dictionary<string, double>> progress = new Dictionary<int, Dictionary<string, double>>();
@@ -176,7 +183,7 @@ namespace OBRANO.UnitySDK.HostStandIn
                 AppId = appId,
                 Capabilities = capabilities,
                 ValidatedExecutablePath = System.IO.Path.GetFullPath(request.ExecutablePath),
-                UserProfile = new OBRANODesktopUserProfile { nickname = "Stand-in Player", displayTag = "Stand-in Player#0001", avatarAvailable = true, avatarVersion = "1" },
+                UserProfile = userProfile,
                 AntiAddictionStatus = JsonConvert.DeserializeObject<OBRANOAntiAddictionStatus>(antiAddictionStatusJson),
                 ChannelState = "reachable",
                 AttachState = "attached",
@@ -270,7 +277,7 @@ namespace OBRANO.UnitySDK.HostStandIn
                     return result;
                 }
                 case OBRANODesktopSessionCommandType.GetDesktopUserProfile:
-                    return Success(command, new { nickname = "Stand-in Player", displayTag = "Stand-in Player#0001" });
+                    return Success(command, userProfile);
                 case OBRANODesktopSessionCommandType.GetDesktopPlayerProfiles:
                 {
                     var ids = content["userIds"]?.Values<string>() ?? Enumerable.Empty<string>();

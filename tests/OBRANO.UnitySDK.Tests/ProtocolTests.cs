@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 using OBRANO.UnitySDK;
+using OBRANO.UnitySDK.HostStandIn;
 using OBRANO.UnitySDK.Models;
 using Xunit;
 
@@ -129,17 +131,12 @@ namespace OBRANO.UnitySDK.Tests
         [InlineData("not json")]
         public void AntiAddictionStatusThatIsNotAJsonObjectGivesTheDefault(string json)
         {
-            var bytes = Encoding.UTF8.GetBytes(json);
-            var inner = new byte[2 + bytes.Length];
-            inner[0] = 0x0A;
-            inner[1] = (byte)bytes.Length;
-            bytes.CopyTo(inner, 2);
-            var payload = new byte[2 + inner.Length];
-            payload[0] = 0x2A;
-            payload[1] = (byte)inner.Length;
-            inner.CopyTo(payload, 2);
+            var inner = new List<byte>();
+            ClientMessageReader.WriteBytes(inner, 1, Encoding.UTF8.GetBytes(json));
+            var payload = new List<byte>();
+            ClientMessageReader.WriteBytes(payload, 5, inner.ToArray());
 
-            var message = OBRANOHostSessionProtocol.DecodeServerMessage(payload);
+            var message = OBRANOHostSessionProtocol.DecodeServerMessage(payload.ToArray());
 
             Assert.Equal(OBRANODesktopSessionServerMessageType.AntiAddictionChanged, message.Type);
             Assert.True(message.AntiAddictionChanged.canPlayNow);

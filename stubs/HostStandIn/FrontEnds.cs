@@ -15,9 +15,9 @@ namespace OBRANO.UnitySDK.HostStandIn
         /// <summary>Serves the pipe until the token is cancelled, ready for the next game when one leaves.</summary>
         public static async Task RunAsync(StandInHost host, string pipeName, Action<string> log, CancellationToken cancellationToken)
         {
+            using var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             while (!cancellationToken.IsCancellationRequested)
             {
-                using var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 try
                 {
                     await pipe.WaitForConnectionAsync(cancellationToken);
@@ -63,6 +63,7 @@ namespace OBRANO.UnitySDK.HostStandIn
                 }
 
                 host.Disconnect();
+                pipe.Disconnect();
                 log("-- game left");
             }
         }

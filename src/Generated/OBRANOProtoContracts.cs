@@ -156,8 +156,10 @@ namespace OBRANO.UnitySDK.Generated
             }
 
             /// <summary>
-            /// Numbers 4, 14 and 18 are not listed. ShareForward and RequestDesktopShare both have
-            /// the value 21, so a value of 21 read from the wire matches both names.
+            /// Numbers 4, 14 and 18 are not listed. ShareForward is another name for the share
+            /// command: it and RequestDesktopShare both have the value 21 (the client's
+            /// ShareForwardAsync sends RequestDesktopShare), so a value of 21 read from the wire
+            /// matches both names.
             /// </summary>
             internal enum DesktopSessionCommandType : int
             {

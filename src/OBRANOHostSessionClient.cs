@@ -191,12 +191,12 @@ namespace OBRANO.UnitySDK
             return await ReportAchievementProgressCoreAsync(achievementKey, progressValue, progressSourceKey, null, eventId, occurredAtUnixMs, appId, cancellationToken);
         }
 
-        public async Task<OBRANODesktopSessionCommandResult> ReportAchievementProgressAsync(string achievementKey, double progressValue, string progressSourceKey, OBRANO.UnitySDK.Models.ProgressValueMode progressValueMode, string eventId = null, long? occurredAtUnixMs = null, int? appId = null, CancellationToken cancellationToken = default)
+        public async Task<OBRANODesktopSessionCommandResult> ReportAchievementProgressAsync(string achievementKey, double progressValue, string progressSourceKey, ProgressValueMode progressValueMode, string eventId = null, long? occurredAtUnixMs = null, int? appId = null, CancellationToken cancellationToken = default)
         {
             return await ReportAchievementProgressCoreAsync(achievementKey, progressValue, progressSourceKey, progressValueMode, eventId, occurredAtUnixMs, appId, cancellationToken);
         }
 
-        private async Task<OBRANODesktopSessionCommandResult> ReportAchievementProgressCoreAsync(string achievementKey, double progressValue, string progressSourceKey, OBRANO.UnitySDK.Models.ProgressValueMode? progressValueMode, string eventId, long? occurredAtUnixMs, int? appId, CancellationToken cancellationToken)
+        private async Task<OBRANODesktopSessionCommandResult> ReportAchievementProgressCoreAsync(string achievementKey, double progressValue, string progressSourceKey, ProgressValueMode? progressValueMode, string eventId, long? occurredAtUnixMs, int? appId, CancellationToken cancellationToken)
         {
             if (string.IsNullOrWhiteSpace(achievementKey))
             {
@@ -235,7 +235,7 @@ namespace OBRANO.UnitySDK
             return ParseCommandPayload(result.ContentJson, () => new AchievementReportResult { success = result.Success, message = result.Message });
         }
 
-        async Task<AchievementReportResult> IIGPRuntimeClient.ReportAchievementProgressAsync(string achievementKey, double progressValue, string progressSourceKey, string eventId, long? occurredAtUnixMs, int? appId, OBRANO.UnitySDK.Models.ProgressValueMode? progressValueMode)
+        async Task<AchievementReportResult> IIGPRuntimeClient.ReportAchievementProgressAsync(string achievementKey, double progressValue, string progressSourceKey, string eventId, long? occurredAtUnixMs, int? appId, ProgressValueMode? progressValueMode)
         {
             var result = await ReportAchievementProgressCoreAsync(achievementKey, progressValue, progressSourceKey, progressValueMode, eventId, occurredAtUnixMs ?? NowUnixMs(), appId ?? AttachedAppId, default);
             return ParseCommandPayload(result.ContentJson, () => new AchievementReportResult { success = result.Success, message = result.Message });
@@ -252,12 +252,12 @@ namespace OBRANO.UnitySDK
             return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         }
 
-        private static string SerializeProgressValueMode(OBRANO.UnitySDK.Models.ProgressValueMode progressValueMode)
+        private static string SerializeProgressValueMode(ProgressValueMode progressValueMode)
         {
             return progressValueMode switch
             {
-                OBRANO.UnitySDK.Models.ProgressValueMode.Set => "SET",
-                OBRANO.UnitySDK.Models.ProgressValueMode.Increment => "INCREMENT",
+                ProgressValueMode.Set => "SET",
+                ProgressValueMode.Increment => "INCREMENT",
                 _ => throw new ArgumentOutOfRangeException(nameof(progressValueMode), progressValueMode, "Unsupported achievement progress value mode"),
             };
         }
@@ -669,7 +669,7 @@ namespace OBRANO.UnitySDK
 
             // Only the exact version string "1" is accepted, compared ordinally. Any other value
             // rejects the attach.
-            if (!string.Equals(response.DesktopProtocolVersion, "1", StringComparison.Ordinal))
+            if (!string.Equals(response.DesktopProtocolVersion, OBRANOHostSessionProtocol.SupportedProtocolVersion, StringComparison.Ordinal))
             {
                 throw new IGPSDKException(
                     "SDK 和 Host Session 协议版本不兼容，请升级 SDK 或宿主",

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using OBRANO.UnitySDK.Models;
 using UnityEngine;
+using static OBRANO.UnitySDK.Generated.OBRANOProtoContracts.DesktopSession;
 
 namespace OBRANO.UnitySDK
 {
@@ -87,38 +88,38 @@ namespace OBRANO.UnitySDK
             if (request == null) throw new ArgumentNullException(nameof(request));
 
             var inner = new List<byte>();
-            WriteStringField(inner, 1, request.ProtocolVersion);
-            WriteStringField(inner, 2, request.SdkVersion);
-            WriteStringField(inner, 3, request.Engine);
-            WriteStringField(inner, 4, request.EngineVersion);
+            WriteStringField(inner, DesktopSessionAttachRequest.ProtocolVersion, request.ProtocolVersion);
+            WriteStringField(inner, DesktopSessionAttachRequest.SdkVersion, request.SdkVersion);
+            WriteStringField(inner, DesktopSessionAttachRequest.Engine, request.Engine);
+            WriteStringField(inner, DesktopSessionAttachRequest.EngineVersion, request.EngineVersion);
             // AppId is cast to uint, so a negative id is written as its two's-complement value in
             // five varint bytes.
-            WriteVarintField(inner, 5, (uint)request.AppId);
-            WriteStringField(inner, 6, request.ExecutablePath);
+            WriteVarintField(inner, DesktopSessionAttachRequest.AppId, (uint)request.AppId);
+            WriteStringField(inner, DesktopSessionAttachRequest.ExecutablePath, request.ExecutablePath);
             // A process id is sent only when it is positive; otherwise field 7 is left out.
-            if (request.ProcessId > 0) WriteVarintField(inner, 7, (uint)request.ProcessId);
+            if (request.ProcessId > 0) WriteVarintField(inner, DesktopSessionAttachRequest.ProcessId, (uint)request.ProcessId);
 
             var outer = new List<byte>();
-            WriteMessageField(outer, 1, inner.ToArray());
+            WriteMessageField(outer, DesktopSessionClientMessage.Attach, inner.ToArray());
             return outer.ToArray();
         }
 
         public static byte[] EncodeCommandRequest(string requestId, OBRANODesktopSessionCommandType command, string stringValue = null, string contentJson = null, byte[] contentBytes = null)
         {
             var inner = new List<byte>();
-            WriteStringField(inner, 1, requestId);
-            WriteVarintField(inner, 2, (uint)command);
-            WriteStringField(inner, 3, stringValue);
-            WriteStringField(inner, 4, contentJson);
+            WriteStringField(inner, DesktopSessionCommandRequest.RequestId, requestId);
+            WriteVarintField(inner, DesktopSessionCommandRequest.Command, (uint)command);
+            WriteStringField(inner, DesktopSessionCommandRequest.StringValue, stringValue);
+            WriteStringField(inner, DesktopSessionCommandRequest.ContentJson, contentJson);
             // Null or empty content bytes leave out field 5. Field 5 is also left out by the empty
             // check inside WriteMessageField.
             if (contentBytes != null && contentBytes.Length > 0)
             {
-                WriteMessageField(inner, 5, contentBytes);
+                WriteMessageField(inner, DesktopSessionCommandRequest.ContentBytes, contentBytes);
             }
 
             var outer = new List<byte>();
-            WriteMessageField(outer, 2, inner.ToArray());
+            WriteMessageField(outer, DesktopSessionClientMessage.Command, inner.ToArray());
             return outer.ToArray();
         }
 
@@ -127,7 +128,7 @@ namespace OBRANO.UnitySDK
             if (response == null) throw new ArgumentNullException(nameof(response));
             var inner = EncodeAttachResponsePayload(response);
             var outer = new List<byte>();
-            WriteMessageField(outer, 1, inner);
+            WriteMessageField(outer, DesktopSessionServerMessage.Attached, inner);
             return outer.ToArray();
         }
 
@@ -136,16 +137,16 @@ namespace OBRANO.UnitySDK
             if (result == null) throw new ArgumentNullException(nameof(result));
             var inner = EncodeCommandResultPayload(result);
             var outer = new List<byte>();
-            WriteMessageField(outer, 2, inner);
+            WriteMessageField(outer, DesktopSessionServerMessage.CommandResult, inner);
             return outer.ToArray();
         }
 
         public static byte[] EncodeDetached(string reason)
         {
             var inner = new List<byte>();
-            WriteStringField(inner, 1, reason);
+            WriteStringField(inner, DesktopSessionDetachedEvent.Reason, reason);
             var outer = new List<byte>();
-            WriteMessageField(outer, 3, inner.ToArray());
+            WriteMessageField(outer, DesktopSessionServerMessage.Detached, inner.ToArray());
             return outer.ToArray();
         }
 
@@ -157,13 +158,13 @@ namespace OBRANO.UnitySDK
         public static byte[] EncodeError(string code, string message, string category, string channelState, string attachState)
         {
             var inner = new List<byte>();
-            WriteStringField(inner, 1, code);
-            WriteStringField(inner, 2, message);
-            WriteStringField(inner, 3, category);
-            WriteStringField(inner, 4, channelState);
-            WriteStringField(inner, 5, attachState);
+            WriteStringField(inner, DesktopSessionError.Code, code);
+            WriteStringField(inner, DesktopSessionError.Message, message);
+            WriteStringField(inner, DesktopSessionError.Category, category);
+            WriteStringField(inner, DesktopSessionError.ChannelState, channelState);
+            WriteStringField(inner, DesktopSessionError.AttachState, attachState);
             var outer = new List<byte>();
-            WriteMessageField(outer, 4, inner.ToArray());
+            WriteMessageField(outer, DesktopSessionServerMessage.Error, inner.ToArray());
             return outer.ToArray();
         }
 
@@ -186,7 +187,7 @@ namespace OBRANO.UnitySDK
                 // returns at once, so any bytes after it are never read.
                 switch (fieldNumber)
                 {
-                    case 1:
+                    case DesktopSessionServerMessage.Attached:
                     {
                         var inner = ReadLengthDelimited(payload, ref offset);
                         return new OBRANODesktopSessionServerMessage
@@ -195,7 +196,7 @@ namespace OBRANO.UnitySDK
                             Attached = DecodeAttachResponse(inner),
                         };
                     }
-                    case 2:
+                    case DesktopSessionServerMessage.CommandResult:
                     {
                         var inner = ReadLengthDelimited(payload, ref offset);
                         var commandResult = DecodeCommandResult(inner);
@@ -223,7 +224,7 @@ namespace OBRANO.UnitySDK
                             CommandResult = commandResult,
                         };
                     }
-                    case 3:
+                    case DesktopSessionServerMessage.Detached:
                     {
                         var inner = ReadLengthDelimited(payload, ref offset);
                         return new OBRANODesktopSessionServerMessage
@@ -232,7 +233,7 @@ namespace OBRANO.UnitySDK
                             Detached = DecodeDetached(inner),
                         };
                     }
-                    case 4:
+                    case DesktopSessionServerMessage.Error:
                     {
                         var inner = ReadLengthDelimited(payload, ref offset);
                         return new OBRANODesktopSessionServerMessage
@@ -241,7 +242,7 @@ namespace OBRANO.UnitySDK
                             Error = DecodeError(inner),
                         };
                     }
-                    case 5:
+                    case DesktopSessionServerMessage.AntiAddictionChanged:
                     {
                         var inner = ReadLengthDelimited(payload, ref offset);
                         return new OBRANODesktopSessionServerMessage
@@ -272,22 +273,22 @@ namespace OBRANO.UnitySDK
                 int wireType = tag & 0x7;
                 switch (fieldNumber)
                 {
-                    case 1: response.DesktopSessionId = ReadString(payload, ref offset); break;
-                    case 2: response.UserId = ReadString(payload, ref offset); break;
-                    case 3: response.AccountId = ReadString(payload, ref offset); break;
-                    case 4: response.LoginState = ReadString(payload, ref offset); break;
-                    case 5: response.AppId = ReadVarint(payload, ref offset); break;
-                    case 6: response.Capabilities = DecodeCapabilitySet(ReadLengthDelimited(payload, ref offset)); break;
-                    case 7: response.ValidatedExecutablePath = ReadString(payload, ref offset); break;
-                    case 8: response.InstallRoot = ReadString(payload, ref offset); break;
-                    case 9: response.Message = ReadString(payload, ref offset); break;
-                    case 10: response.UserProfile = DecodeUserProfile(ReadLengthDelimited(payload, ref offset)); break;
-                    case 11: response.ChannelState = ReadString(payload, ref offset); break;
-                    case 12: response.AttachState = ReadString(payload, ref offset); break;
-                    case 13: response.AttachSource = ReadString(payload, ref offset); break;
-                    case 14: response.AntiAddictionStatus = DecodeAntiAddictionStatus(ReadLengthDelimited(payload, ref offset)); break;
-                    case 16: response.DesktopProtocolVersion = ReadString(payload, ref offset); break;
-                    case 17: response.ObranoSaveRoot = ReadString(payload, ref offset); break;
+                    case DesktopSessionAttachedResponse.DesktopSessionId: response.DesktopSessionId = ReadString(payload, ref offset); break;
+                    case DesktopSessionAttachedResponse.UserId: response.UserId = ReadString(payload, ref offset); break;
+                    case DesktopSessionAttachedResponse.AccountId: response.AccountId = ReadString(payload, ref offset); break;
+                    case DesktopSessionAttachedResponse.LoginState: response.LoginState = ReadString(payload, ref offset); break;
+                    case DesktopSessionAttachedResponse.AppId: response.AppId = ReadVarint(payload, ref offset); break;
+                    case DesktopSessionAttachedResponse.Capabilities: response.Capabilities = DecodeCapabilitySet(ReadLengthDelimited(payload, ref offset)); break;
+                    case DesktopSessionAttachedResponse.ValidatedExecutablePath: response.ValidatedExecutablePath = ReadString(payload, ref offset); break;
+                    case DesktopSessionAttachedResponse.InstallRoot: response.InstallRoot = ReadString(payload, ref offset); break;
+                    case DesktopSessionAttachedResponse.Message: response.Message = ReadString(payload, ref offset); break;
+                    case DesktopSessionAttachedResponse.UserProfile: response.UserProfile = DecodeUserProfile(ReadLengthDelimited(payload, ref offset)); break;
+                    case DesktopSessionAttachedResponse.ChannelState: response.ChannelState = ReadString(payload, ref offset); break;
+                    case DesktopSessionAttachedResponse.AttachState: response.AttachState = ReadString(payload, ref offset); break;
+                    case DesktopSessionAttachedResponse.AttachSource: response.AttachSource = ReadString(payload, ref offset); break;
+                    case DesktopSessionAttachedResponse.AntiAddictionStatusJson: response.AntiAddictionStatus = DecodeAntiAddictionStatus(ReadLengthDelimited(payload, ref offset)); break;
+                    case DesktopSessionAttachedResponse.DesktopProtocolVersion: response.DesktopProtocolVersion = ReadString(payload, ref offset); break;
+                    case DesktopSessionAttachedResponse.ObranoSaveRoot: response.ObranoSaveRoot = ReadString(payload, ref offset); break;
                     default: SkipField(payload, wireType, ref offset); break;
                 }
             }
@@ -328,11 +329,11 @@ namespace OBRANO.UnitySDK
                 int wireType = tag & 0x7;
                 switch (fieldNumber)
                 {
-                    case 1: profile.nickname = ReadString(payload, ref offset); break;
-                    case 2: profile.displayTag = ReadString(payload, ref offset); break;
+                    case DesktopSessionUserProfile.Nickname: profile.nickname = ReadString(payload, ref offset); break;
+                    case DesktopSessionUserProfile.DisplayTag: profile.displayTag = ReadString(payload, ref offset); break;
                     // Only the value 1 sets the flag; 0 and any other value read as false.
-                    case 3: profile.avatarAvailable = ReadVarint(payload, ref offset) == 1; break;
-                    case 4: profile.avatarVersion = ReadString(payload, ref offset); break;
+                    case DesktopSessionUserProfile.AvatarAvailable: profile.avatarAvailable = ReadVarint(payload, ref offset) == 1; break;
+                    case DesktopSessionUserProfile.AvatarVersion: profile.avatarVersion = ReadString(payload, ref offset); break;
                     default: SkipField(payload, wireType, ref offset); break;
                 }
             }
@@ -350,14 +351,14 @@ namespace OBRANO.UnitySDK
                 int wireType = tag & 0x7;
                 switch (fieldNumber)
                 {
-                    case 1: result.RequestId = ReadString(payload, ref offset); break;
+                    case DesktopSessionCommandResponse.RequestId: result.RequestId = ReadString(payload, ref offset); break;
                     // Only the value 1 counts as success, matching how EncodeCommandResultPayload
                     // writes it.
-                    case 2: result.Success = ReadVarint(payload, ref offset) == 1; break;
-                    case 3: result.Code = ReadString(payload, ref offset); break;
-                    case 4: result.Message = ReadString(payload, ref offset); break;
-                    case 5: result.ContentJson = ReadString(payload, ref offset); break;
-                    case 6: result.ContentBytes = ReadLengthDelimited(payload, ref offset); break;
+                    case DesktopSessionCommandResponse.Success: result.Success = ReadVarint(payload, ref offset) == 1; break;
+                    case DesktopSessionCommandResponse.Code: result.Code = ReadString(payload, ref offset); break;
+                    case DesktopSessionCommandResponse.Message: result.Message = ReadString(payload, ref offset); break;
+                    case DesktopSessionCommandResponse.ContentJson: result.ContentJson = ReadString(payload, ref offset); break;
+                    case DesktopSessionCommandResponse.ContentBytes: result.ContentBytes = ReadLengthDelimited(payload, ref offset); break;
                     default: SkipField(payload, wireType, ref offset); break;
                 }
             }
@@ -440,11 +441,11 @@ namespace OBRANO.UnitySDK
                 int wireType = tag & 0x7;
                 switch (fieldNumber)
                 {
-                    case 1:
+                    case DesktopSessionAntiAddictionChangedEvent.AntiAddictionStatusJson:
                         return DecodeAntiAddictionStatus(ReadLengthDelimited(payload, ref offset));
                     // Field 2 has its own case but is skipped the same way as any unknown field;
                     // only field 1 gives the status.
-                    case 2:
+                    case DesktopSessionAntiAddictionChangedEvent.AntiAddictionEventJson:
                         SkipField(payload, wireType, ref offset);
                         break;
                     default:
@@ -506,7 +507,7 @@ namespace OBRANO.UnitySDK
                 int tag = ReadVarint(payload, ref offset);
                 int fieldNumber = tag >> 3;
                 int wireType = tag & 0x7;
-                if (fieldNumber == 1)
+                if (fieldNumber == DesktopSessionDetachedEvent.Reason)
                 {
                     result.Reason = ReadString(payload, ref offset);
                 }
@@ -529,11 +530,11 @@ namespace OBRANO.UnitySDK
                 int wireType = tag & 0x7;
                 switch (fieldNumber)
                 {
-                    case 1: result.Code = ReadString(payload, ref offset); break;
-                    case 2: result.Message = ReadString(payload, ref offset); break;
-                    case 3: result.Category = ReadString(payload, ref offset); break;
-                    case 4: result.ChannelState = ReadString(payload, ref offset); break;
-                    case 5: result.AttachState = ReadString(payload, ref offset); break;
+                    case DesktopSessionError.Code: result.Code = ReadString(payload, ref offset); break;
+                    case DesktopSessionError.Message: result.Message = ReadString(payload, ref offset); break;
+                    case DesktopSessionError.Category: result.Category = ReadString(payload, ref offset); break;
+                    case DesktopSessionError.ChannelState: result.ChannelState = ReadString(payload, ref offset); break;
+                    case DesktopSessionError.AttachState: result.AttachState = ReadString(payload, ref offset); break;
                     default: SkipField(payload, wireType, ref offset); break;
                 }
             }
@@ -543,54 +544,54 @@ namespace OBRANO.UnitySDK
         private static byte[] EncodeAttachResponsePayload(OBRANODesktopSessionAttachResponse response)
         {
             var buffer = new List<byte>();
-            WriteStringField(buffer, 1, response.DesktopSessionId);
-            WriteStringField(buffer, 2, response.UserId);
-            WriteStringField(buffer, 3, response.AccountId);
-            WriteStringField(buffer, 4, response.LoginState);
+            WriteStringField(buffer, DesktopSessionAttachedResponse.DesktopSessionId, response.DesktopSessionId);
+            WriteStringField(buffer, DesktopSessionAttachedResponse.UserId, response.UserId);
+            WriteStringField(buffer, DesktopSessionAttachedResponse.AccountId, response.AccountId);
+            WriteStringField(buffer, DesktopSessionAttachedResponse.LoginState, response.LoginState);
             // AppId 0 or below is left out here. The attach request always writes AppId, even when
             // it is 0.
-            if (response.AppId > 0) WriteVarintField(buffer, 5, (uint)response.AppId);
+            if (response.AppId > 0) WriteVarintField(buffer, DesktopSessionAttachedResponse.AppId, (uint)response.AppId);
             if (response.Capabilities != null)
             {
-                WriteMessageField(buffer, 6, EncodeCapabilitySet(response.Capabilities));
+                WriteMessageField(buffer, DesktopSessionAttachedResponse.Capabilities, EncodeCapabilitySet(response.Capabilities));
             }
-            WriteStringField(buffer, 7, response.ValidatedExecutablePath);
-            WriteStringField(buffer, 8, response.InstallRoot);
-            WriteStringField(buffer, 9, response.Message);
+            WriteStringField(buffer, DesktopSessionAttachedResponse.ValidatedExecutablePath, response.ValidatedExecutablePath);
+            WriteStringField(buffer, DesktopSessionAttachedResponse.InstallRoot, response.InstallRoot);
+            WriteStringField(buffer, DesktopSessionAttachedResponse.Message, response.Message);
             if (response.UserProfile != null)
             {
-                WriteMessageField(buffer, 10, EncodeUserProfile(response.UserProfile));
+                WriteMessageField(buffer, DesktopSessionAttachedResponse.UserProfile, EncodeUserProfile(response.UserProfile));
             }
-            WriteStringField(buffer, 11, response.ChannelState);
-            WriteStringField(buffer, 12, response.AttachState);
-            WriteStringField(buffer, 13, response.AttachSource);
+            WriteStringField(buffer, DesktopSessionAttachedResponse.ChannelState, response.ChannelState);
+            WriteStringField(buffer, DesktopSessionAttachedResponse.AttachState, response.AttachState);
+            WriteStringField(buffer, DesktopSessionAttachedResponse.AttachSource, response.AttachSource);
             if (response.AntiAddictionStatus != null)
             {
                 // The status is written as JSON text, which DecodeAntiAddictionStatus reads back
                 // through the LooksLikeJsonObject check.
-                WriteStringField(buffer, 14, Newtonsoft.Json.JsonConvert.SerializeObject(response.AntiAddictionStatus));
+                WriteStringField(buffer, DesktopSessionAttachedResponse.AntiAddictionStatusJson, Newtonsoft.Json.JsonConvert.SerializeObject(response.AntiAddictionStatus));
             }
             // A blank version is replaced by SupportedProtocolVersion, so field 16 is always
             // present in an encoded attach response.
             var desktopProtocolVersion = string.IsNullOrWhiteSpace(response.DesktopProtocolVersion) ? SupportedProtocolVersion : response.DesktopProtocolVersion;
-            WriteStringField(buffer, 16, desktopProtocolVersion);
-            WriteStringField(buffer, 17, response.ObranoSaveRoot);
+            WriteStringField(buffer, DesktopSessionAttachedResponse.DesktopProtocolVersion, desktopProtocolVersion);
+            WriteStringField(buffer, DesktopSessionAttachedResponse.ObranoSaveRoot, response.ObranoSaveRoot);
             return buffer.ToArray();
         }
 
         private static byte[] EncodeCommandResultPayload(OBRANODesktopSessionCommandResult result)
         {
             var buffer = new List<byte>();
-            WriteStringField(buffer, 1, result.RequestId);
+            WriteStringField(buffer, DesktopSessionCommandResponse.RequestId, result.RequestId);
             // Success is always written, including 0 for false, so this field is present even when
             // every other field is left out.
-            WriteVarintField(buffer, 2, result.Success ? 1u : 0u);
-            WriteStringField(buffer, 3, result.Code);
-            WriteStringField(buffer, 4, result.Message);
-            WriteStringField(buffer, 5, result.ContentJson);
+            WriteVarintField(buffer, DesktopSessionCommandResponse.Success, result.Success ? 1u : 0u);
+            WriteStringField(buffer, DesktopSessionCommandResponse.Code, result.Code);
+            WriteStringField(buffer, DesktopSessionCommandResponse.Message, result.Message);
+            WriteStringField(buffer, DesktopSessionCommandResponse.ContentJson, result.ContentJson);
             if (result.ContentBytes != null && result.ContentBytes.Length > 0)
             {
-                WriteMessageField(buffer, 6, result.ContentBytes);
+                WriteMessageField(buffer, DesktopSessionCommandResponse.ContentBytes, result.ContentBytes);
             }
             return buffer.ToArray();
         }
@@ -608,11 +609,11 @@ namespace OBRANO.UnitySDK
         private static byte[] EncodeUserProfile(OBRANODesktopUserProfile profile)
         {
             var buffer = new List<byte>();
-            WriteStringField(buffer, 1, profile.nickname);
-            WriteStringField(buffer, 2, profile.displayTag);
+            WriteStringField(buffer, DesktopSessionUserProfile.Nickname, profile.nickname);
+            WriteStringField(buffer, DesktopSessionUserProfile.DisplayTag, profile.displayTag);
             // Only true is written; false leaves out field 3, which decodes as false.
-            if (profile.avatarAvailable) WriteVarintField(buffer, 3, 1);
-            WriteStringField(buffer, 4, profile.avatarVersion);
+            if (profile.avatarAvailable) WriteVarintField(buffer, DesktopSessionUserProfile.AvatarAvailable, 1);
+            WriteStringField(buffer, DesktopSessionUserProfile.AvatarVersion, profile.avatarVersion);
             return buffer.ToArray();
         }
 

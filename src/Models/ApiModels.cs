@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using UnityEngine;
+using static OBRANO.UnitySDK.Generated.OBRANOProtoContracts.DesktopSession;
 
 namespace OBRANO.UnitySDK.Models
 {
@@ -234,23 +235,23 @@ namespace OBRANO.UnitySDK.Models
         {
             switch (fieldNumber)
             {
-                case 1:
+                case DesktopSessionCapabilitySet.Achievements:
                     return achievements;
-                case 3:
+                case DesktopSessionCapabilitySet.UserContext:
                     return userContext;
                 case 4:
                     return hostedBootstrap;
-                case 5:
+                case DesktopSessionCapabilitySet.GameAuthorization:
                     return gameAuthorization;
-                case 6:
+                case DesktopSessionCapabilitySet.AntiAddiction:
                     return antiAddiction;
-                case 7:
+                case DesktopSessionCapabilitySet.LyingBottle:
                     return lyingBottle;
-                case 8:
+                case DesktopSessionCapabilitySet.CloudArchive:
                     return cloudArchive;
-                case 9:
+                case DesktopSessionCapabilitySet.Leaderboard:
                     return leaderboard;
-                case 10:
+                case DesktopSessionCapabilitySet.Share:
                     return share;
                 default:
                     // Covers 2 and any number outside 1 to 10, negatives included.
@@ -262,31 +263,31 @@ namespace OBRANO.UnitySDK.Models
         {
             switch (fieldNumber)
             {
-                case 1:
+                case DesktopSessionCapabilitySet.Achievements:
                     achievements = enabled;
                     break;
-                case 3:
+                case DesktopSessionCapabilitySet.UserContext:
                     userContext = enabled;
                     break;
                 case 4:
                     hostedBootstrap = enabled;
                     break;
-                case 5:
+                case DesktopSessionCapabilitySet.GameAuthorization:
                     gameAuthorization = enabled;
                     break;
-                case 6:
+                case DesktopSessionCapabilitySet.AntiAddiction:
                     antiAddiction = enabled;
                     break;
-                case 7:
+                case DesktopSessionCapabilitySet.LyingBottle:
                     lyingBottle = enabled;
                     break;
-                case 8:
+                case DesktopSessionCapabilitySet.CloudArchive:
                     cloudArchive = enabled;
                     break;
-                case 9:
+                case DesktopSessionCapabilitySet.Leaderboard:
                     leaderboard = enabled;
                     break;
-                case 10:
+                case DesktopSessionCapabilitySet.Share:
                     share = enabled;
                     break;
                 default:

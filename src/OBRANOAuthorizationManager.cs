@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Threading;
 using Newtonsoft.Json;
 
 namespace OBRANO.UnitySDK
@@ -22,7 +23,7 @@ namespace OBRANO.UnitySDK
         {
             // Volatile write pairs with the volatile read in ShouldLog, so a level change made on
             // one thread is seen by loggers on others.
-            System.Threading.Volatile.Write(ref configuredLevel, (int)level);
+            Volatile.Write(ref configuredLevel, (int)level);
         }
 
         /// <summary>
@@ -71,7 +72,7 @@ namespace OBRANO.UnitySDK
 
         public static bool ShouldLog(OBRANOLogLevel messageLevel)
         {
-            var configured = (OBRANOLogLevel)System.Threading.Volatile.Read(ref configuredLevel);
+            var configured = (OBRANOLogLevel)Volatile.Read(ref configuredLevel);
             // Off disables everything; otherwise a message passes when its level is at or below
             // the configured one, e.g. configured Info lets Error, Warning and Info through but
             // not Debug.

@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using OBRANO.UnitySDK.Models;
+using Newtonsoft.Json;
 using UnityEngine;
 using static OBRANO.UnitySDK.Generated.OBRANOProtoContracts.DesktopSession;
 
@@ -386,7 +390,7 @@ namespace OBRANO.UnitySDK
             {
                 try
                 {
-                    offlineMapLaunchRequested = Newtonsoft.Json.JsonConvert.DeserializeObject<OBRANODesktopOfflineMapLaunchRequestedEvent>(result.ContentJson)
+                    offlineMapLaunchRequested = JsonConvert.DeserializeObject<OBRANODesktopOfflineMapLaunchRequestedEvent>(result.ContentJson)
                         ?? new OBRANODesktopOfflineMapLaunchRequestedEvent();
                 }
                 catch
@@ -413,7 +417,7 @@ namespace OBRANO.UnitySDK
                 return CreateDefaultAntiAddictionStatus();
             }
 
-            var contentJson = System.Text.Encoding.UTF8.GetString(payload);
+            var contentJson = Encoding.UTF8.GetString(payload);
             if (string.IsNullOrWhiteSpace(contentJson))
             {
                 return CreateDefaultAntiAddictionStatus();
@@ -423,9 +427,9 @@ namespace OBRANO.UnitySDK
             // event, which catches every exception.
             try
             {
-                return Newtonsoft.Json.JsonConvert.DeserializeObject<OBRANOAntiAddictionStatus>(contentJson) ?? CreateDefaultAntiAddictionStatus();
+                return JsonConvert.DeserializeObject<OBRANOAntiAddictionStatus>(contentJson) ?? CreateDefaultAntiAddictionStatus();
             }
-            catch (Newtonsoft.Json.JsonException)
+            catch (JsonException)
             {
                 return CreateDefaultAntiAddictionStatus();
             }
@@ -471,13 +475,13 @@ namespace OBRANO.UnitySDK
             while (offset < payload.Length)
             {
                 var current = payload[offset];
-                if (current == (byte)' ' || current == (byte)'\t' || current == (byte)'\r' || current == (byte)'\n')
+                if (current == ' ' || current == '\t' || current == '\r' || current == '\n')
                 {
                     offset++;
                     continue;
                 }
 
-                return current == (byte)'{';
+                return current == '{';
             }
 
             return false;
@@ -569,7 +573,7 @@ namespace OBRANO.UnitySDK
             {
                 // The status is written as JSON text, which DecodeAntiAddictionStatus reads back
                 // through the LooksLikeJsonObject check.
-                WriteStringField(buffer, DesktopSessionAttachedResponse.AntiAddictionStatusJson, Newtonsoft.Json.JsonConvert.SerializeObject(response.AntiAddictionStatus));
+                WriteStringField(buffer, DesktopSessionAttachedResponse.AntiAddictionStatusJson, JsonConvert.SerializeObject(response.AntiAddictionStatus));
             }
             // A blank version is replaced by SupportedProtocolVersion, so field 16 is always
             // present in an encoded attach response.
@@ -623,7 +627,7 @@ namespace OBRANO.UnitySDK
             // the decoded property keeps its default value.
             if (string.IsNullOrEmpty(value)) return;
             WriteTag(buffer, fieldNumber, WireTypeLengthDelimited);
-            var bytes = System.Text.Encoding.UTF8.GetBytes(value);
+            var bytes = Encoding.UTF8.GetBytes(value);
             WriteVarint(buffer, (uint)bytes.Length);
             buffer.AddRange(bytes);
         }
@@ -652,15 +656,14 @@ namespace OBRANO.UnitySDK
 
         private static void WriteVarint(List<byte> buffer, uint value)
         {
-            uint current = value;
             // Emits 7 bits per byte with the high bit set on every byte but the last: 300 becomes
             // 0xAC 0x02, and 127 or less takes one byte.
-            while (current >= 0x80)
+            while (value >= 0x80)
             {
-                buffer.Add((byte)((current & 0x7F) | 0x80));
-                current >>= 7;
+                buffer.Add((byte)((value & 0x7F) | 0x80));
+                value >>= 7;
             }
-            buffer.Add((byte)current);
+            buffer.Add((byte)value);
         }
 
         private static int ReadVarint(byte[] buffer, ref int offset)
@@ -702,7 +705,7 @@ namespace OBRANO.UnitySDK
         private static string ReadString(byte[] buffer, ref int offset)
         {
             var bytes = ReadLengthDelimited(buffer, ref offset);
-            return System.Text.Encoding.UTF8.GetString(bytes);
+            return Encoding.UTF8.GetString(bytes);
         }
 
         /// <summary>
@@ -741,7 +744,7 @@ namespace OBRANO.UnitySDK
         /// Swapped for a fresh source on each Close, so waiters from before the close get false
         /// while later waiters wait for the next MarkReady.
         /// </summary>
-        private System.Threading.Tasks.TaskCompletionSource<bool> readyCompletionSource = CreateReadyCompletionSource();
+        private TaskCompletionSource<bool> readyCompletionSource = CreateReadyCompletionSource();
         private Action<string> frameSender;
         private event Action<string> FrameReceived;
         private event Action<string> Closed;
@@ -782,7 +785,7 @@ namespace OBRANO.UnitySDK
 
         internal void MarkReady()
         {
-            System.Threading.Tasks.TaskCompletionSource<bool> completion;
+            TaskCompletionSource<bool> completion;
             lock (syncRoot)
             {
                 ready = true;
@@ -793,9 +796,9 @@ namespace OBRANO.UnitySDK
             completion.TrySetResult(true);
         }
 
-        internal async System.Threading.Tasks.Task WaitUntilReadyAsync(System.Threading.CancellationToken cancellationToken)
+        internal async Task WaitUntilReadyAsync(CancellationToken cancellationToken)
         {
-            System.Threading.Tasks.Task<bool> readyTask;
+            Task<bool> readyTask;
             lock (syncRoot)
             {
                 if (ready)
@@ -805,12 +808,12 @@ namespace OBRANO.UnitySDK
                 readyTask = readyCompletionSource.Task;
             }
 
-            var cancellationCompletionSource = new System.Threading.Tasks.TaskCompletionSource<bool>(System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
+            var cancellationCompletionSource = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             // Disposing the registration once the wait ends stops a later cancellation from
             // touching the finished source.
             using (cancellationToken.Register(() => cancellationCompletionSource.TrySetCanceled(cancellationToken)))
             {
-                var completed = await System.Threading.Tasks.Task.WhenAny(readyTask, cancellationCompletionSource.Task);
+                var completed = await Task.WhenAny(readyTask, cancellationCompletionSource.Task);
                 if (completed == cancellationCompletionSource.Task)
                 {
                     // Awaiting the cancelled task throws OperationCanceledException with the
@@ -882,7 +885,7 @@ namespace OBRANO.UnitySDK
         internal void Close(string reason)
         {
             Action<string> closed;
-            System.Threading.Tasks.TaskCompletionSource<bool> completion;
+            TaskCompletionSource<bool> completion;
             lock (syncRoot)
             {
                 // Ready is cleared and the source swapped in one locked step, so no caller sees
@@ -900,9 +903,9 @@ namespace OBRANO.UnitySDK
             closed?.Invoke(string.IsNullOrWhiteSpace(reason) ? "mobile-host-session-closed" : reason);
         }
 
-        private static System.Threading.Tasks.TaskCompletionSource<bool> CreateReadyCompletionSource()
+        private static TaskCompletionSource<bool> CreateReadyCompletionSource()
         {
-            return new System.Threading.Tasks.TaskCompletionSource<bool>(System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
+            return new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         }
     }
 }

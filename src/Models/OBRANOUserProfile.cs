@@ -1,6 +1,8 @@
+using System;
+
 namespace OBRANO.UnitySDK.Models
 {
-    [System.Serializable]
+    [Serializable]
     public sealed class OBRANOUserProfile
     {
         public string Id { get; internal set; } = string.Empty;
@@ -28,7 +30,7 @@ namespace OBRANO.UnitySDK.Models
         }
     }
 
-    [System.Serializable]
+    [Serializable]
     public sealed class OBRANOPlayerProfileSummary
     {
         public string Id { get; internal set; } = string.Empty;
@@ -37,7 +39,7 @@ namespace OBRANO.UnitySDK.Models
         public string AvatarFrameUrl { get; internal set; } = string.Empty;
     }
 
-    [System.Serializable]
+    [Serializable]
     public sealed class OBRANOUserSession
     {
         public OBRANOUserProfile Profile { get; }
@@ -48,8 +50,7 @@ namespace OBRANO.UnitySDK.Models
         /// </summary>
         internal OBRANOUserSession(OBRANOUserProfile profile)
         {
-            OBRANOUserProfile cloned = profile?.Clone();
-            Profile = cloned ?? throw new System.ArgumentNullException(nameof(profile));
+            Profile = profile?.Clone() ?? throw new ArgumentNullException(nameof(profile));
         }
     }
 }

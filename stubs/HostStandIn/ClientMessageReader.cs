@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using static OBRANO.UnitySDK.Generated.OBRANOProtoContracts.DesktopSession;
 
 namespace OBRANO.UnitySDK.HostStandIn
 {
@@ -29,8 +30,8 @@ namespace OBRANO.UnitySDK.HostStandIn
             var message = new ClientMessage();
             foreach (var (field, value, bytes) in Fields(payload))
             {
-                if (field == 1) message.Attach = ReadAttach(bytes);
-                else if (field == 2) message.Command = ReadCommand(bytes);
+                if (field == DesktopSessionClientMessage.Attach) message.Attach = ReadAttach(bytes);
+                else if (field == DesktopSessionClientMessage.Command) message.Command = ReadCommand(bytes);
             }
 
             return message;
@@ -50,13 +51,13 @@ namespace OBRANO.UnitySDK.HostStandIn
             {
                 switch (field)
                 {
-                    case 1: request.ProtocolVersion = Text(bytes); break;
-                    case 2: request.SdkVersion = Text(bytes); break;
-                    case 3: request.Engine = Text(bytes); break;
-                    case 4: request.EngineVersion = Text(bytes); break;
-                    case 5: request.AppId = (int)value; break;
-                    case 6: request.ExecutablePath = Text(bytes); break;
-                    case 7: request.ProcessId = (int)value; break;
+                    case DesktopSessionAttachRequest.ProtocolVersion: request.ProtocolVersion = Text(bytes); break;
+                    case DesktopSessionAttachRequest.SdkVersion: request.SdkVersion = Text(bytes); break;
+                    case DesktopSessionAttachRequest.Engine: request.Engine = Text(bytes); break;
+                    case DesktopSessionAttachRequest.EngineVersion: request.EngineVersion = Text(bytes); break;
+                    case DesktopSessionAttachRequest.AppId: request.AppId = (int)value; break;
+                    case DesktopSessionAttachRequest.ExecutablePath: request.ExecutablePath = Text(bytes); break;
+                    case DesktopSessionAttachRequest.ProcessId: request.ProcessId = (int)value; break;
                 }
             }
 
@@ -70,11 +71,11 @@ namespace OBRANO.UnitySDK.HostStandIn
             {
                 switch (field)
                 {
-                    case 1: request.RequestId = Text(bytes); break;
-                    case 2: request.Command = (int)value; break;
-                    case 3: request.StringValue = Text(bytes); break;
-                    case 4: request.ContentJson = Text(bytes); break;
-                    case 5: request.ContentBytes = bytes; break;
+                    case DesktopSessionCommandRequest.RequestId: request.RequestId = Text(bytes); break;
+                    case DesktopSessionCommandRequest.Command: request.Command = (int)value; break;
+                    case DesktopSessionCommandRequest.StringValue: request.StringValue = Text(bytes); break;
+                    case DesktopSessionCommandRequest.ContentJson: request.ContentJson = Text(bytes); break;
+                    case DesktopSessionCommandRequest.ContentBytes: request.ContentBytes = bytes; break;
                 }
             }
 

@@ -8,6 +8,7 @@ using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using OBRANO.UnitySDK.Models;
+using static OBRANO.UnitySDK.Generated.OBRANOProtoContracts.DesktopSession;
 
 namespace OBRANO.UnitySDK.HostStandIn
 {
@@ -15,14 +16,14 @@ namespace OBRANO.UnitySDK.HostStandIn
     {
         private static readonly Dictionary<string, int> CapabilityFields = new Dictionary<string, int>
         {
-            ["achievements"] = 1,
-            ["userContext"] = 3,
-            ["gameAuthorization"] = 5,
-            ["antiAddiction"] = 6,
-            ["lyingBottle"] = 7,
-            ["cloudArchive"] = 8,
-            ["leaderboard"] = 9,
-            ["share"] = 10,
+            ["achievements"] = DesktopSessionCapabilitySet.Achievements,
+            ["userContext"] = DesktopSessionCapabilitySet.UserContext,
+            ["gameAuthorization"] = DesktopSessionCapabilitySet.GameAuthorization,
+            ["antiAddiction"] = DesktopSessionCapabilitySet.AntiAddiction,
+            ["lyingBottle"] = DesktopSessionCapabilitySet.LyingBottle,
+            ["cloudArchive"] = DesktopSessionCapabilitySet.CloudArchive,
+            ["leaderboard"] = DesktopSessionCapabilitySet.Leaderboard,
+            ["share"] = DesktopSessionCapabilitySet.Share,
         };
 
         private static readonly byte[] PlaceholderPng = Convert.FromBase64String(
@@ -51,7 +52,7 @@ namespace OBRANO.UnitySDK.HostStandIn
         });
         private Action<byte[]> sender;
 
-        public StandInHost(int appId, string protocolVersion = "1", IEnumerable<string> without = null, Action<string> log = null)
+        public StandInHost(int appId, string protocolVersion = OBRANOHostSessionProtocol.SupportedProtocolVersion, IEnumerable<string> without = null, Action<string> log = null)
         {
             this.appId = appId;
             this.protocolVersion = protocolVersion;
@@ -111,9 +112,9 @@ namespace OBRANO.UnitySDK.HostStandIn
             {
                 antiAddictionStatusJson = statusJson;
                 var inner = new List<byte>();
-                ClientMessageReader.WriteBytes(inner, 1, Encoding.UTF8.GetBytes(statusJson));
+                ClientMessageReader.WriteBytes(inner, DesktopSessionAntiAddictionChangedEvent.AntiAddictionStatusJson, Encoding.UTF8.GetBytes(statusJson));
                 var outer = new List<byte>();
-                ClientMessageReader.WriteBytes(outer, 5, inner.ToArray());
+                ClientMessageReader.WriteBytes(outer, DesktopSessionServerMessage.AntiAddictionChanged, inner.ToArray());
                 Send(outer.ToArray(), "anti-addiction " + statusJson);
             }
         }

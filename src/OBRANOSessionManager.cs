@@ -110,6 +110,7 @@ namespace OBRANO.UnitySDK
             Message = message ?? string.Empty;
         }
     }
+
     /// <summary>
     /// The start of the SDK: builds the transport for the configured host platform and the host
     /// session client over it, attaches, and starts the runtime extensions with itself as their

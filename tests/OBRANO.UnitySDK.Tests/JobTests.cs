@@ -17,7 +17,7 @@ namespace OBRANO.UnitySDK.Tests
     public class JobTests
     {
         [Fact]
-        public async Task J1_AttachesOnTheDesktopPipe()
+        public async Task AttachesOnTheDesktopPipe()
         {
             await using var run = new StandInRun();
             var manager = await run.StartAsync();
@@ -32,7 +32,7 @@ namespace OBRANO.UnitySDK.Tests
         }
 
         [Fact]
-        public async Task J1_AttachMistakesFail()
+        public async Task AttachMistakesFail()
         {
             await using var run = new StandInRun();
             var noAppId = new OBRANOSessionManager(run.Config(appId: 0));
@@ -56,7 +56,7 @@ namespace OBRANO.UnitySDK.Tests
         }
 
         [Fact]
-        public async Task J2_AttachesThroughTheMobileBridge()
+        public async Task AttachesThroughTheMobileBridge()
         {
             var host = new StandInHost(StandInRun.AppId);
             var config = ScriptableObject.CreateInstance<OBRANOConfig>();
@@ -74,7 +74,7 @@ namespace OBRANO.UnitySDK.Tests
         }
 
         [Fact]
-        public async Task J3_ReportsAchievements()
+        public async Task ReportsAchievements()
         {
             await using var run = new StandInRun();
             var lines = new List<string>();
@@ -107,7 +107,7 @@ namespace OBRANO.UnitySDK.Tests
         }
 
         [Fact]
-        public async Task J4_PingsAndReadsCapabilities()
+        public async Task PingsAndReadsCapabilities()
         {
             await using var run = new StandInRun("1", "leaderboard");
             var manager = await run.StartAsync();
@@ -121,7 +121,7 @@ namespace OBRANO.UnitySDK.Tests
         }
 
         [Fact]
-        public async Task J5_GameAuthorizationIsNeverGrantedByTheStandIn()
+        public async Task GameAuthorizationIsNeverGrantedByTheStandIn()
         {
             await using var run = new StandInRun();
             var manager = await run.StartAsync();
@@ -134,7 +134,7 @@ namespace OBRANO.UnitySDK.Tests
         }
 
         [Fact]
-        public async Task J6_ReadsAndFollowsAntiAddiction()
+        public async Task ReadsAndFollowsAntiAddiction()
         {
             await using var run = new StandInRun();
             var manager = await run.StartAsync();
@@ -162,7 +162,7 @@ namespace OBRANO.UnitySDK.Tests
         }
 
         [Fact]
-        public async Task J7_ReadsUserData()
+        public async Task ReadsUserData()
         {
             await using var run = new StandInRun();
             var manager = await run.StartAsync();
@@ -182,7 +182,7 @@ namespace OBRANO.UnitySDK.Tests
         }
 
         [Fact]
-        public async Task J8_ForwardsAndShares()
+        public async Task ForwardsAndShares()
         {
             await using var run = new StandInRun();
             var manager = await run.StartAsync();
@@ -205,7 +205,7 @@ namespace OBRANO.UnitySDK.Tests
         }
 
         [Fact]
-        public async Task J9_ReceivesHostEvents()
+        public async Task ReceivesHostEvents()
         {
             await using var run = new StandInRun();
             var manager = await run.StartAsync();
@@ -242,7 +242,7 @@ namespace OBRANO.UnitySDK.Tests
         }
 
         [Fact]
-        public async Task J10_StartsExtensionsInOrderAndStopsThemInReverse()
+        public async Task StartsExtensionsInOrderAndStopsThemInReverse()
         {
             await using var run = new StandInRun();
             var log = new List<string>();
@@ -261,7 +261,7 @@ namespace OBRANO.UnitySDK.Tests
         }
 
         [Fact]
-        public async Task J11_ShutdownStopsEverythingAndFailsPendingCommands()
+        public async Task ShutdownStopsEverythingAndFailsPendingCommands()
         {
             await using var run = new StandInRun();
             var log = new List<string>();
@@ -294,7 +294,7 @@ namespace OBRANO.UnitySDK.Tests
         }
 
         [Fact]
-        public async Task J12_ErrorCodeOfAFailedAttachHasItsCategoryStatusAndMessage()
+        public async Task ErrorCodeOfAFailedAttachHasItsCategoryStatusAndMessage()
         {
             await using var run = new StandInRun();
 
@@ -306,7 +306,7 @@ namespace OBRANO.UnitySDK.Tests
         }
 
         [Fact]
-        public async Task J13_FailedAttachIsLoggedAtTheConfiguredLevel()
+        public async Task FailedAttachIsLoggedAtTheConfiguredLevel()
         {
             await using var run = new StandInRun();
             var config = run.Config();

@@ -1,8 +1,5 @@
 using System;
-using System.Collections.Concurrent;
-using System.Net.Http;
 using System.Threading.Tasks;
-using UnityEngine;
 using OBRANO.UnitySDK.Abstractions;
 using OBRANO.UnitySDK.Models;
 

@@ -1,8 +1,5 @@
 using System;
-using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Threading;
-using Newtonsoft.Json;
 
 namespace OBRANO.UnitySDK
 {

@@ -1,5 +1,4 @@
 using System;
-using OBRANO.UnitySDK.Models;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Serialization;

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using OBRANO.UnitySDK.Models;
 using Newtonsoft.Json;
-using UnityEngine;
 using static OBRANO.UnitySDK.Generated.OBRANOProtoContracts.DesktopSession;
 
 namespace OBRANO.UnitySDK

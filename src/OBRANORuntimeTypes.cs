@@ -1,5 +1,3 @@
-using OBRANO.UnitySDK.Models;
-
 namespace OBRANO.UnitySDK
 {
     public enum IGPSDKEnvironment

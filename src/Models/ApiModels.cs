@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using UnityEngine;
 using static OBRANO.UnitySDK.Generated.OBRANOProtoContracts.DesktopSession;
 
 namespace OBRANO.UnitySDK.Models

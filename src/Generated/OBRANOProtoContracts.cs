@@ -211,7 +211,7 @@ namespace OBRANO.UnitySDK.Generated
 
                 SubmitDesktopAntiAddictionRealName = 24,
 
-                ShareForward = 21,
+                ShareForward = RequestDesktopShare,
             }
 
             internal static class DesktopSessionDetachedEvent
